@@ -21,7 +21,7 @@ namespace VpnSetup
         {
             if (e.Args.Contains("/Q"))
             {
-                MainWindow.RunInstaller(Catch.All(GetLanguageFromInstalledLanrivexProduct, string.Empty));
+                VpnSetup.MainWindow.RunInstaller(Catch.All(GetLanguageFromInstalledLanrivexProduct, string.Empty));
                 // No StartupUri is set on this path, so no window ever opens; an explicit shutdown
                 // ends the process.
                 Shutdown();

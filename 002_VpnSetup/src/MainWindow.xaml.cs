@@ -157,7 +157,7 @@ namespace VpnSetup
         {
             try
             {
-                var path = Path.Combine(Path.Combine(ProgramFilesPath, Settings.InstallationSubPath), Settings.WebAppHostExecutableName);
+                var path = Path.Combine(Path.Combine(ProgramFilesPath, Settings.Default.InstallationSubPath), Settings.Default.WebAppHostExecutableName);
                 Process.Start(new ProcessStartInfo {FileName = path});
             }
             catch (Exception)

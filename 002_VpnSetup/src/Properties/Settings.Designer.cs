@@ -12,5 +12,23 @@ namespace VpnSetup.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("VitalSecurityVPN")]
+        public string InstallationSubPath {
+            get {
+                return ((string)(this["InstallationSubPath"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("WebAppHost.exe")]
+        public string WebAppHostExecutableName {
+            get {
+                return ((string)(this["WebAppHostExecutableName"]));
+            }
+        }
     }
 }
