@@ -78,16 +78,4 @@ namespace FendaLix
             }
         }
     }
-
-    /// <summary>
-    /// Maps only first_name and last_name from the user response.
-    /// </summary>
-    public class UserProfileData
-    {
-        [JsonProperty(PropertyName = "first_name")]
-        public string FirstName { get; set; }
-
-        [JsonProperty(PropertyName = "last_name")]
-        public string LastName { get; set; }
-    }
 }
