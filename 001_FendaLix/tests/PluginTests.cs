@@ -61,10 +61,10 @@ namespace FendaLix.Tests
         private async Task SignIn()
         {
             auth.Logout();
-            string url = auth.GetInAppLoginUrl();
-            await HttpAsyncHelper.Get(url);
+            tokenChanges = 0;
+            await HttpAsyncHelper.Get(auth.GetInAppLoginUrl());
             auth.WaitForInAppLoginToken();
-            await Until(() => !string.IsNullOrEmpty(ProductSettings.AccessToken));
+            await Until(() => tokenChanges == 1);
             // Lets the profile request that the sign-in started finish.
             await Task.Delay(300);
             tokenChanges = 0;
@@ -90,11 +90,7 @@ namespace FendaLix.Tests
         [Fact]
         public async Task SignInStoresTheTokensIssuedForTheLoginState()
         {
-            auth.Logout();
-            tokenChanges = 0;
-            await HttpAsyncHelper.Get(auth.GetInAppLoginUrl());
-            auth.WaitForInAppLoginToken();
-            await Until(() => tokenChanges == 1);
+            await SignIn();
 
             var issued = JObject.Parse(await HttpAsyncHelper.Get("https://account.example/wp-json/oauth/state/token/" + auth.state));
             Assert.Equal((string)issued["access_token"], ProductSettings.AccessToken);
