@@ -61,9 +61,9 @@ namespace FendaLix
                 // The in-memory profile is replaced after every successful request, even when
                 // nothing is persisted.
                 userProfile = JsonConvert.DeserializeObject<UserProfileData>(userinfo);
-                // Persists and notifies only when a profile is already stored and the raw JSON
-                // differs. With nothing stored yet, the response stays in memory only.
-                if (!string.IsNullOrEmpty(ProductSettings.UserProfile) && ProductSettings.UserProfile != userinfo)
+                // Persists and notifies when the raw JSON differs from the stored profile, or
+                // when nothing is stored yet.
+                if (ProductSettings.UserProfile != userinfo)
                 {
                     ProductSettings.UserProfile = userinfo;
                     UserProfileChanged?.Invoke(null, new Avira.Messaging.EventArgs<UserProfileData>(userProfile));

@@ -138,23 +138,24 @@ namespace FendaLix.Tests
         }
 
         [Fact]
-        public async Task ProfileIsFetchedAfterSignInAndStoredOnlyWhenAStoredOneDiffers()
+        public async Task ProfileIsFetchedAfterSignInAndStoredWhenNoneOrAnotherIsStored()
         {
-            ProductSettings.UserProfile = null;
-            await SignIn();
-            Assert.Equal("Lovelace", users.UserProfile?.LastName);
-            Assert.Null(ProductSettings.UserProfile);
-            // Lets the request that reading UserProfile started finish.
-            await Task.Delay(300);
-
             int profileChanges = 0, nameChanges = 0;
             users.UserProfileChanged += (s, e) => profileChanges++;
             users.RunAfterUserNameChanged = () => nameChanges++;
+            ProductSettings.UserProfile = null;
+            await SignIn();
+            Assert.Equal("Lovelace", users.UserProfile?.LastName);
+            Assert.Contains("Lovelace", ProductSettings.UserProfile);
+            Assert.Equal(1, profileChanges);
+            // Lets the request that reading UserProfile started finish.
+            await Task.Delay(300);
+
             ProductSettings.UserProfile = "{\"first_name\":\"Grace\",\"last_name\":\"Hopper\"}";
             await users.UpdateUserName();
             await users.UpdateUserName();
-            Assert.Equal(1, profileChanges);
-            Assert.Equal(1, nameChanges);
+            Assert.Equal(2, profileChanges);
+            Assert.Equal(2, nameChanges);
             Assert.Contains("Lovelace", ProductSettings.UserProfile);
 
             // A failed request keeps the previous profile.
