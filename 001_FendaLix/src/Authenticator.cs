@@ -131,8 +131,9 @@ namespace FendaLix
         public void StoreToken(JObject jsonResponse)
         {
             // The comparison happens before overwriting, so listeners fire only when either token
-            // actually differs.
-            bool changed = AccessToken != jsonResponse["access_token"].ToString() || RefreshToken != jsonResponse["refresh_token"].ToString();
+            // actually differs. It reads the stored token, as the getter would start a refresh with
+            // the old refresh token when that one has expired.
+            bool changed = ProductSettings.AccessToken != jsonResponse["access_token"].ToString() || RefreshToken != jsonResponse["refresh_token"].ToString();
             AccessToken = jsonResponse["access_token"].ToString();
             RefreshToken = jsonResponse["refresh_token"].ToString();
             // expires_in is in seconds. For example, 3600 gives an expiry one hour after UtcNow.

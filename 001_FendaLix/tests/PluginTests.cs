@@ -90,11 +90,24 @@ namespace FendaLix.Tests
         [Fact]
         public async Task SignInStoresTheTokensIssuedForTheLoginState()
         {
-            await SignIn();
+            async Task AssertIssuedTokensStored()
+            {
+                var issued = JObject.Parse(await HttpAsyncHelper.Get("https://account.example/wp-json/oauth/state/token/" + auth.state));
+                Assert.Equal((string)issued["access_token"], ProductSettings.AccessToken);
+                Assert.Equal((string)issued["refresh_token"], auth.RefreshToken);
+            }
 
-            var issued = JObject.Parse(await HttpAsyncHelper.Get("https://account.example/wp-json/oauth/state/token/" + auth.state));
-            Assert.Equal((string)issued["access_token"], ProductSettings.AccessToken);
-            Assert.Equal((string)issued["refresh_token"], auth.RefreshToken);
+            await SignIn();
+            await AssertIssuedTokensStored();
+
+            // A sign-in while the stored token has expired starts no refresh that replaces its tokens.
+            auth.TokenExpiration = DateTime.MinValue;
+            await HttpAsyncHelper.Get(auth.GetInAppLoginUrl());
+            auth.WaitForInAppLoginToken();
+            await Until(() => tokenChanges == 1);
+            await Task.Delay(300);
+            Assert.Equal(1, tokenChanges);
+            await AssertIssuedTokensStored();
         }
 
         [Fact]
