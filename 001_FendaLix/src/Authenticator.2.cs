@@ -203,10 +203,12 @@ namespace FendaLix
         /// </summary>
         protected static string RandomDataBase64url(uint length)
         {
-            var csp = new RNGCryptoServiceProvider();
-            var bytes = new byte[length];
-            csp.GetBytes(bytes);
-            return Base64urlencodeNoPadding(bytes);
+            using (var csp = new RNGCryptoServiceProvider())
+            {
+                var bytes = new byte[length];
+                csp.GetBytes(bytes);
+                return Base64urlencodeNoPadding(bytes);
+            }
         }
 
         protected static string Base64urlencodeNoPadding(byte[] buffer)

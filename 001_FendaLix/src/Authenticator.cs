@@ -197,10 +197,12 @@ namespace FendaLix
         /// </summary>
         protected static string RandomDataBase64url(uint length)
         {
-            var rng = new RNGCryptoServiceProvider();
-            var buffer = new byte[length];
-            rng.GetBytes(buffer);
-            return Base64urlencodeNoPadding(buffer);
+            using (var rng = new RNGCryptoServiceProvider())
+            {
+                var buffer = new byte[length];
+                rng.GetBytes(buffer);
+                return Base64urlencodeNoPadding(buffer);
+            }
         }
 
         protected static string Base64urlencodeNoPadding(byte[] buffer)
