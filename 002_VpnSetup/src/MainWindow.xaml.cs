@@ -143,7 +143,7 @@ namespace VpnSetup
                                             // installer, then the app.
                                             if (!DotNet45Installed())
                                             {
-                                                RunExecutable("DotNet45Installer.exe", string.Empty, Properties.Resources.DotNet45Installer);
+                                                Catch.All(() => RunExecutable("DotNet45Installer.exe", string.Empty, Properties.Resources.DotNet45Installer));
                                             }
 
                                             RunInstaller(ResourceMessage.CurrentCulture);
