@@ -131,8 +131,8 @@ namespace FendaLix
         public void StoreToken(JObject jsonResponse)
         {
             // The comparison happens before overwriting, so listeners fire only when either token
-            // actually differs. It reads the stored token, as the getter would start a refresh with
-            // the old refresh token when that one has expired.
+            // actually differs. It reads the stored token, since the getter would start a refresh
+            // with the old refresh token when the stored token has expired.
             bool changed = ProductSettings.AccessToken != jsonResponse["access_token"].ToString() || RefreshToken != jsonResponse["refresh_token"].ToString();
             AccessToken = jsonResponse["access_token"].ToString();
             RefreshToken = jsonResponse["refresh_token"].ToString();
