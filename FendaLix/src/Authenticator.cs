@@ -112,10 +112,9 @@ namespace FendaLix
 
             string response = await HttpAsyncHelper.Post("https://account.example/oauth/token", payload);
             var token = JsonConvert.DeserializeObject<JObject>(response);
-            JToken tmp;
             // Any "error" field drops both tokens and sets a past expiry, so the user must sign in
             // again. Listeners are told.
-            if (token.TryGetValue("error", out tmp))
+            if (token.TryGetValue("error", out _))
             {
                 Log.Debug("Could not refresh token");
                 AccessToken = string.Empty;
@@ -137,7 +136,7 @@ namespace FendaLix
             AccessToken = jsonResponse["access_token"].ToString();
             RefreshToken = jsonResponse["refresh_token"].ToString();
             // expires_in is in seconds. For example, 3600 gives an expiry one hour after UtcNow.
-            TokenExpiration = DateTime.UtcNow + TimeSpan.FromSeconds((jsonResponse["expires_in"]).Value<int>());
+            TokenExpiration = DateTime.UtcNow + TimeSpan.FromSeconds(jsonResponse["expires_in"].Value<int>());
             if (changed)
             {
                 AccessTokenChanged?.Invoke(this, EventArgs.Empty);
@@ -222,7 +221,7 @@ namespace FendaLix
         public string GetInAppLoginUrl()
         {
             state = RandomDataBase64url(32);
-            var url = string.Format(loginEndpoint +
+            var url = loginEndpoint +
                 "?scope=license" +
                 "&client_id=" + clientID +
                 "&client_secret=" + clientSecret +
@@ -230,7 +229,7 @@ namespace FendaLix
                 "&di=" + GeneratedDeviceInfo.GetUniqueId() +
                 "&dn=" + Environment.MachineName +
                 "&dt=desktop" +
-                "&lang=" + ProductSettings.ProductLanguage);
+                "&lang=" + ProductSettings.ProductLanguage;
 
             Log.Debug("Authorizaion request: " + url.Replace(clientSecret, "***"));
 
