@@ -45,15 +45,15 @@ namespace VpnSetup
             xdoc.Load(webAppHostConfigPath);
             // XmlNodeList's indexer returns null when the list is empty, so each ?. stops the
             // chain at the first missing element.
-            var nodes = (((XmlElement)xdoc.GetElementsByTagName("configuration")[0])
+            var settingsElement = (((XmlElement)xdoc.GetElementsByTagName("configuration")[0])
                     ?.GetElementsByTagName("applicationSettings")[0] as XmlElement)
                 ?.GetElementsByTagName("Dalrotia.WebAppHost.Properties.Settings")[0] as XmlElement;
 
-            if (nodes != null)
+            if (settingsElement != null)
             {
                 // When several settings are named LANG, the last one wins. FirstChild is the
                 // setting's value element.
-                foreach (var node in nodes.GetElementsByTagName("setting"))
+                foreach (var node in settingsElement.GetElementsByTagName("setting"))
                 {
                     if (((XmlElement) node).GetAttributeNode("name")
                                 ?.Value == "LANG")

@@ -233,7 +233,7 @@ namespace VpnSetup
             var pos2 = orig.IndexOf("{PrivacyPolicy}", StringComparison.Ordinal);
             if (pos1 < pos2)
             {
-                Discalaimer1.Text = orig.Substring(0, pos1).TrimEnd();
+                Disclaimer1.Text = orig.Substring(0, pos1).TrimEnd();
                 DisclaimerLink1.NavigateUri = new Uri(VpnMessages.Eula_link);
                 DisclaimerLinkText1.Text = VpnMessages.Eula;
                 Disclaimer2.Text = orig.Substring(pos1 + "{EULA}".Length, pos2 - pos1 - "{EULA}".Length).Trim();
@@ -243,7 +243,7 @@ namespace VpnSetup
             }
             else
             {
-                Discalaimer1.Text = orig.Substring(0, pos2).TrimEnd();
+                Disclaimer1.Text = orig.Substring(0, pos2).TrimEnd();
                 DisclaimerLink1.NavigateUri = new Uri(VpnMessages.PrivacyPolicy_link);
                 DisclaimerLinkText1.Text = VpnMessages.PrivacyPolicy;
                 Disclaimer2.Text = orig.Substring(pos2 + "{PrivacyPolicy}".Length, pos1 - pos2 - "{PrivacyPolicy}".Length).Trim();
